@@ -38,7 +38,7 @@ namespace LOGS
                         string Password = ds.Tables[0].Rows[0][3].ToString();
                         string IsAsync = ds.Tables[0].Rows[0][4].ToString();
                         string MaxPoolSize = ds.Tables[0].Rows[0][5].ToString();
-                        ConnectionString = "Server=" + Source + "; Database=" + Database + "; User Id=" + UserId + "; Password=" + Password + "; Async=" + IsAsync + "; Max Pool Size=" + MaxPoolSize + "";
+                        ConnectionString = "Server=" + Source + "; Database=" + Database + "; User Id=" + UserId + "; Password=" + Password + "; Max Pool Size=" + MaxPoolSize + "";
                     }
                 }
                 else
