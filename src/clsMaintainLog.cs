@@ -6,8 +6,8 @@ namespace LOGS
     public class ClsMaintainLog
     {
         /// <summary>
-        /// Static, so the lock is shared by every instance in the process, but it only covers the
-        /// buffered write, not opening or flushing the file.
+        /// Static, so the lock is shared by every instance in the process; it covers moving to the
+        /// file's end, the write and the flush, not opening the file.
         /// </summary>
         static readonly object objlck = new object();
 
@@ -40,8 +40,8 @@ namespace LOGS
                 if (!File.Exists(latestFile))
                 {
                     // FileShare.ReadWrite lets other threads or processes open the same file
-                    // concurrently, so blocks from parallel writers can interleave.
-                    fs = new FileStream(latestFile, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    // concurrently; OpenOrCreate keeps what a parallel first writer already wrote.
+                    fs = new FileStream(latestFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                 }
                 else
                 {
@@ -70,7 +70,9 @@ namespace LOGS
 
                 lock (objlck)
                 {
+                    fs.Seek(0, SeekOrigin.End);
                     sr.WriteLine(data);
+                    sr.Flush();
                 }
 
 
@@ -135,7 +137,7 @@ namespace LOGS
 
                 if (!File.Exists(latestFile))
                 {
-                    fs = new FileStream(latestFile, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
+                    fs = new FileStream(latestFile, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                 }
                 else
                 {
@@ -162,7 +164,9 @@ namespace LOGS
 
                 lock (objlck)
                 {
+                    fs.Seek(0, SeekOrigin.End);
                     sr.WriteLine(data);
+                    sr.Flush();
                 }
 
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using LOGS;
 using Xunit;
 
@@ -38,6 +39,30 @@ public class ClsMaintainLogTests
 
         Assert.Contains(" Class Name\\Method         :ClsOrder\\Save\r\n Error Description  :order saved\r\n",
             File.ReadAllText(Path.Combine(Folder, Today + "ActivityTrace1.txt")));
+    }
+
+    [Fact]
+    public void ParallelWritersKeepEveryBlock()
+    {
+        string Folder = EmptyFolder("ParallelTest");
+        Thread[] Writers = new Thread[4];
+        for (int T = 0; T < Writers.Length; T++)
+        {
+            Writers[T] = new Thread(() =>
+            {
+                for (int Index = 0; Index < 50; Index++)
+                {
+                    ObjLog.WriteApplicationLog("ParallelTest", "ClsOrder", "Save", "entry " + Index);
+                    ObjLog.WriteTraceLog("ParallelTest", "ClsOrder\\Save", "entry " + Index);
+                }
+            });
+            Writers[T].Start();
+        }
+        foreach (Thread Writer in Writers)
+            Writer.Join();
+
+        foreach (string Series in new[] { "CCHLog1.txt", "ActivityTrace1.txt" })
+            Assert.Equal(200, File.ReadAllText(Path.Combine(Folder, Today + Series)).Split(new[] { "Error Description  :entry " }, StringSplitOptions.None).Length - 1);
     }
 
     [Fact]
