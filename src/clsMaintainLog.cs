@@ -23,13 +23,13 @@ namespace LOGS
             try
             {
                 // Day-first date prefix, so a new file series starts each calendar day.
-                string FilePath = DateTime.Now.ToString("dd-MM-yyyy");
+                string DatePrefix = DateTime.Now.ToString("dd-MM-yyyy");
 
                 string CurrentFolder = System.AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationName;
 
                 // The file name is picked before the folder is created; on a first run the lookup
                 // just finds no file and returns number 1.
-                string latestFile = CheckLastFileGenerated(CurrentFolder + "\\" + FilePath + "CCHLog", 1);
+                string latestFile = CheckLastFileGenerated(CurrentFolder + "\\" + DatePrefix + "CCHLog", 1);
                 if (!Directory.Exists(CurrentFolder))
                 {
                     Directory.CreateDirectory(CurrentFolder);
@@ -123,11 +123,11 @@ namespace LOGS
 
             try
             {
-                string FilePath = DateTime.Now.ToString("dd-MM-yyyy");
+                string DatePrefix = DateTime.Now.ToString("dd-MM-yyyy");
 
                 string CurrentFolder = System.AppDomain.CurrentDomain.BaseDirectory + "\\" + ApplicationName;
 
-                string latestFile = CheckLastFileGenerated(CurrentFolder + "\\" + FilePath + "ActivityTrace", 1);
+                string latestFile = CheckLastFileGenerated(CurrentFolder + "\\" + DatePrefix + "ActivityTrace", 1);
                 if (!Directory.Exists(CurrentFolder))
                 {
                     Directory.CreateDirectory(CurrentFolder);
@@ -214,12 +214,12 @@ namespace LOGS
                 if (File.Exists(Path + i + ".txt"))
                 {
                     FileInfo fileIn = new FileInfo(Path + i + ".txt");
-                    // The divisor is bytes per GiB, so despite the name this is gigabytes.
-                    double MBsize = (fileIn.Length) / (1024.0 * 1024.0 * 1024.0);
+                    // The divisor is bytes per GiB, so this is the size in gigabytes.
+                    double GBsize = (fileIn.Length) / (1024.0 * 1024.0 * 1024.0);
                     // 0.000977 GiB is about 1,049,000 bytes, so a file rolls over once it passes
                     // roughly 1 MiB; a file may still exceed this, since the size is checked only
                     // before a write.
-                    if (MBsize > Convert.ToDouble("0.000977"))
+                    if (GBsize > Convert.ToDouble("0.000977"))
                     {
                         i++;
                         return CheckLastFileGenerated(Path, i);
