@@ -24,21 +24,20 @@ namespace LOGS
             {
                 // A missing "EncryptConnection" key throws here and is caught below, giving an
                 // empty string rather than falling back to "ConnectionString".
-                if (System.Configuration.ConfigurationManager.AppSettings["EncryptConnection"].ToString().ToLower() == "true")
+                if (System.Configuration.ConfigurationManager.AppSettings["EncryptConnection"].ToLower() == "true")
                 {
                     CryptoXML.XMLEncryptor XMLEncryptor = new CryptoXML.XMLEncryptor("<ENCRYPTION_KEY_NAME>", "<ENCRYPTION_KEY_PASSWORD>");
                     DataSet ds = XMLEncryptor.ReadEncryptedXML(AppDomain.CurrentDomain.BaseDirectory + "\\EncryptedConnection.enc");
                     if (ds != null && (ds.Tables[0].Rows.Count > 0))
                     {
                         // The first row's columns are read by position: server, database, user,
-                        // password, async flag, max pool size.
+                        // password, async flag (not used), max pool size.
                         string Source = ds.Tables[0].Rows[0][0].ToString();
                         string Database = ds.Tables[0].Rows[0][1].ToString();
                         string UserId = ds.Tables[0].Rows[0][2].ToString();
                         string Password = ds.Tables[0].Rows[0][3].ToString();
-                        string IsAsync = ds.Tables[0].Rows[0][4].ToString();
                         string MaxPoolSize = ds.Tables[0].Rows[0][5].ToString();
-                        ConnectionString = "Server=" + Source + "; Database=" + Database + "; User Id=" + UserId + "; Password=" + Password + "; Max Pool Size=" + MaxPoolSize + "";
+                        ConnectionString = "Server=" + Source + "; Database=" + Database + "; User Id=" + UserId + "; Password=" + Password + "; Max Pool Size=" + MaxPoolSize;
                     }
                 }
                 else
@@ -92,7 +91,6 @@ namespace LOGS
         public void LogInDB(string ApplicationID, string ErrorMessage, string ErrorDesc)
         {
             SqlCommand cmd = null;
-            string strResult = string.Empty;
 
             string strSPName = string.Empty;
             try

@@ -243,7 +243,7 @@ namespace LOGS
         public void WriteDBLog(string ApplicationID, Exception ex)
         {
             ClsLogInDB objDBlog = new ClsLogInDB();
-            objDBlog.LogInDB(ApplicationID, ex.Message.ToString(), ex.ToString());
+            objDBlog.LogInDB(ApplicationID, ex.Message, ex.ToString());
             
         }
     }
